@@ -108,8 +108,8 @@ namespace NonLinearSolvers.myPrimitives
             int numberOfFunctions = SharedFunctions.getNumOfElements(function, context);
             int numberOfStartingValue = SharedFunctions.getNumOfElements(starting_value, context);
 
-            // Unlike Secant, a single function is detected by a count of 1 rather than 0.
-            if (numberOfFunctions == 1)
+            // As in Secant, a count of 0 means a single function rather than a vector.
+            if (numberOfFunctions == 0)
             {
                 tmpResult.AddRange(doNewtonRaphson(function, starting_value, epsilon, maxIterations, showIterations, context));
             }
@@ -119,7 +119,7 @@ namespace NonLinearSolvers.myPrimitives
                 // numberOfFunctions, sizes the result matrix.
                 int iFun = 0;
                 // A single starting value is reused for every function.
-                if (numberOfStartingValue == 1)
+                if (numberOfStartingValue == 0)
                 {
                     // one starting value for multiple functions
                     for (iFun = 0; iFun < numberOfFunctions; iFun++)
