@@ -76,6 +76,8 @@ namespace NonLinearSolvers.Tests
         public void Ridder_solves_one_function()
         {
             Assert.Equal("1.414214", Run("Ridder(x^2-2, 1, 2, 10^-9, 100)"));
+            // f(xm) and f(x) differ in sign at the first step: [xm, x] is the next bracket.
+            Assert.Equal("1.245731", Run("Ridder(x^5-3, 0, 10, 10^-12, 100)"));
         }
 
         [Fact]

@@ -134,7 +134,9 @@ namespace NonLinearSolvers.myPrimitives
                 else
                 {
                     // Per-function bounds are read at the same index as the function, so they need
-                    // at least as many elements as there are functions.
+                    // as many elements as there are functions.
+                    if (numOfBounds != numOfFunctions)
+                        throw new EvaluationException(Errors.SizeMismatch);
                     for (int functionCounter = 0; functionCounter < numOfFunctions; functionCounter++)
                     {
                         Term[] ithFunction = Converter.ToTerms(mFunction[functionCounter].ToString());

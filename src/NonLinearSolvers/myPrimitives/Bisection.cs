@@ -110,6 +110,9 @@ namespace NonLinearSolvers.myPrimitives
             }
             else
             {
+                // Per-function bounds need as many elements as there are functions.
+                if (numOfBounds != 0 && numOfBounds != numOfFunctions)
+                    throw new EvaluationException(Errors.SizeMismatch);
                 for (int functionCounter = 0; functionCounter < numOfFunctions; functionCounter++)
                 {
                     Term[] ithFunction = Converter.ToTerms(mFunction[functionCounter].ToString());

@@ -70,7 +70,7 @@ namespace NonLinearSolvers.myPrimitives
         /// Solves H(x, λ) = F(x) - (1 - λ)·F(x0) = 0 for λ = 1/θ, 2/θ, …, 1, each stage from the
         /// point of the stage before, with precision ε and limit θ; the point at λ = 1 is the
         /// result. The solver's own checks of ε and θ apply: with θ = 0 the one stage λ = 1 runs
-        /// with limit 0 and ends in its no-convergence error.
+        /// with limit 0 and ends in its no-convergence error, unless NewtonRaphson finds x0 solves it.
         /// </summary>
         private static Term[] doHomotopy(Term[] functions, Term[] startingValues, Term[] epsilon,
                                          Term[] maxIterations, Func<Term[], Term[], Term[], Term[], Term[], Store, Term[]> solve, Store store)

@@ -102,8 +102,7 @@ namespace NonLinearSolvers.myPrimitives
             {
                 throw new EvaluationException(Errors.ParameterIsNotValid);
             }
-            // A negative limit is rejected; a limit of 0 skips the loop and always ends in
-            // ConvergenceFailure.
+            // A negative limit is rejected; a limit of 0 only tests the starting value.
             if (0 > Convert.ToInt32(sIt))
             {
                 throw new EvaluationException(Errors.InvalidArgument);
@@ -127,8 +126,8 @@ namespace NonLinearSolvers.myPrimitives
 
             int maxIt = Convert.ToInt32(Converter.ToString(maxIterations));
             // The stop test runs before each Jacobian, so a starting value that already satisfies
-            // the precision returns with k = 0.
-            while (k < maxIt)
+            // the precision returns with k = 0, and the point of the last allowed step is tested.
+            while (k <= maxIt)
             {
                 Term[] Fxk = SharedFunctions.setValues(functions, Xk, store);
 #region stop if
@@ -174,7 +173,7 @@ namespace NonLinearSolvers.myPrimitives
 
             // Reaching the limit without meeting the stop test fails, and no approximate root is
             // returned.
-            if (k >= maxIt)
+            if (k > maxIt)
                 throw new EvaluationException(Errors.ConvergenceFailure);
 
             results.AddRange(Xk);

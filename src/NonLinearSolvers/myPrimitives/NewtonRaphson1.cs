@@ -131,12 +131,12 @@ namespace NonLinearSolvers.myPrimitives
                 else
                 {
                     // one starting value for each function
-
+                    if (numberOfStartingValue != numberOfFunctions)
+                        throw new EvaluationException(Errors.ArgIsNotValid);
                     for (iFun = 0; iFun < numberOfFunctions; iFun++)
                     {
                         Term[] fun_i = Converter.ToTerms((mult_function[iFun]).ToString());
-                        // The i-th starting value is paired with the i-th function; fewer starting
-                        // values than functions fails on indexing.
+                        // The i-th starting value is paired with the i-th function.
                         Term[] startVal_i = Converter.ToTerms((mult_starting_value[iFun]).ToString());
                         tmpResult.AddRange(doNewtonRaphson(fun_i, startVal_i, epsilon, maxIterations, showIterations, context));
                     }
@@ -216,7 +216,7 @@ namespace NonLinearSolvers.myPrimitives
             int catched = 0;
 
             
-            while (counter < numberOfIterations)
+            while (counter <= numberOfIterations)
             {
                 oldValue4X = SharedFunctions.setValues(function, varStartVal, store);
                 preCalculus.Clear();
@@ -250,7 +250,7 @@ namespace NonLinearSolvers.myPrimitives
 
             
             // throws exception if iterations are over or solution has bad precision
-            if (counter < numberOfIterations)
+            if (counter <= numberOfIterations)
             {
                 preCalculus.Clear();
                 preCalculus.AddRange(oldValue4X);

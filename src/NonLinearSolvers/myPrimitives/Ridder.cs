@@ -124,7 +124,9 @@ namespace NonLinearSolvers.myPrimitives
                 else
                 {
                     // Vector bounds give equation i its own bracket, taken from element i of both
-                    // bound vectors.
+                    // bound vectors, so they need as many elements as there are equations.
+                    if (bound1 != size)
+                        throw new EvaluationException(Errors.UnequalVectors);
                     for (int i = 0; i < size; i++)
                     {
                         Term[] sfunction = Converter.ToTerms(function_list[i].ToString());
@@ -300,11 +302,11 @@ namespace NonLinearSolvers.myPrimitives
                 int isConv = Convert.ToInt32(Decision.Preprocessing(list.ToArray(), ref store)[0].ToString());
                 if (isConv == 1) break;
 
-                // The new bracket keeps the sign change. If f(x1) and f(x) differ in sign, x
-                // replaces x2. Otherwise the root is sought between x and x2, or, failing that
-                // too, between xm and x.
+                // The new bracket keeps the sign change. If f(xm) and f(x) differ in sign, the root
+                // lies between xm and x. Otherwise, if f(x1) and f(x) differ in sign, x replaces x2,
+                // or else x replaces x1.
                 list.Clear();
-                list.AddRange(an1);
+                list.AddRange(an);
                 list.AddRange(afxn_r);
                 list.Add(new Term("*", TermType.Operator, 2));
                 list.Add(new Term(Functions.Sign, TermType.Function, 1));
@@ -317,12 +319,13 @@ namespace NonLinearSolvers.myPrimitives
 
                 if (chk == 1)
                 {
+                    xn1 = xn;
                     xn2 = xn_r;
                 }
                 else
                 {
                     list.Clear();
-                    list.AddRange(an2);
+                    list.AddRange(an1);
                     list.AddRange(afxn_r);
                     list.Add(new Term("*", TermType.Operator, 2));
                     list.Add(new Term(Functions.Sign, TermType.Function, 1));
@@ -333,12 +336,29 @@ namespace NonLinearSolvers.myPrimitives
 
                     if (chk == 1)
                     {
-                        xn1 = xn_r;
+                        xn2 = xn_r;
                     }
                     else
                     {
-                        xn1 = xn;
-                        xn2 = xn_r;
+                        list.Clear();
+                        list.AddRange(an2);
+                        list.AddRange(afxn_r);
+                        list.Add(new Term("*", TermType.Operator, 2));
+                        list.Add(new Term(Functions.Sign, TermType.Function, 1));
+                        list.AddRange(zero);
+                        list.Add(new Term("<", TermType.Operator, 2));
+                        list.Add(new Term(Functions.Eval, TermType.Function, 1));
+                        chk = Convert.ToInt32(Decision.Preprocessing(list.ToArray(), ref store)[0].ToString());
+
+                        if (chk == 1)
+                        {
+                            xn1 = xn_r;
+                        }
+                        else
+                        {
+                            xn1 = xn;
+                            xn2 = xn_r;
+                        }
                     }
                 }
                 k++;

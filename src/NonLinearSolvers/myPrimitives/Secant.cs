@@ -155,8 +155,10 @@ namespace NonLinearSolvers.myPrimitives
                 }
                 else  // (numberOfFunctions > 0 &&  numberOfStartingValue0 > 0)
                 {
-                    // Here the i-th function uses the i-th element of each starting vector; a
-                    // starting vector shorter than the function vector fails on indexing.
+                    // Here the i-th function uses the i-th element of each starting vector, so
+                    // each needs as many elements as there are functions.
+                    if (numberOfStartingValue0 != numberOfFunctions)
+                        throw new EvaluationException(Errors.ArgIsNotValid);
                     for (int iFun = 0; iFun < numberOfFunctions; iFun++)
                     {
                         Term[] fun_i = Converter.ToTerms((mult_function[iFun]).ToString());
