@@ -289,9 +289,9 @@ namespace NonLinearSolvers.myPrimitives
             // Teta iterativo
             //
             int _teta = Convert.ToInt32(Converter.ToString(maxIterations));
-            // With a limit of 0 the loop never runs; iter stays 0, which is not below 0, so the
-            // call ends in ToleranceNotReached.
-            for (; iter < _teta; iter++)
+            // The stop test runs before each step, so the estimate of the last allowed step is
+            // tested too; with a limit of 0 only the first bound is tested.
+            for (; iter <= _teta; iter++)
             {
                 ///////////////////////
                 //
@@ -454,9 +454,9 @@ namespace NonLinearSolvers.myPrimitives
                     }
                 }
             }
-            // Only a break can leave iter below the limit. Running out of iterations therefore
+            // Only a break can leave iter within the limit. Running out of iterations therefore
             // always raises ToleranceNotReached.
-            if (iter < _teta)
+            if (iter <= _teta)
             {
                 ///////////////////////
                 //

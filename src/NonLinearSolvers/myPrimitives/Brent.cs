@@ -109,7 +109,9 @@ namespace NonLinearSolvers.myPrimitives
             Term[] d_norm = a_norm;
             Term[] s_norm = null;
             bool bisected = true;
-            for (; iter < _teta; iter++)
+            // The stop test runs before each step, so the estimate of the last allowed step is
+            // tested too.
+            for (; iter <= _teta; iter++)
             {
                 if (Bisection.isConverged(fb_norm, a_norm, b_norm, _epsilon, _epsilon2, store))
                     break;
@@ -228,7 +230,7 @@ namespace NonLinearSolvers.myPrimitives
                 }
                 swapIfCloser(ref a_norm, ref b_norm, ref fa_norm, ref fb_norm, store);
             }
-            return Bisection.getResult(b_norm, iter, _teta, showIterations, store);
+            return Bisection.getResult(b_norm, iter, _teta + 1, showIterations, store);
         }
 
         /// <summary>
