@@ -179,7 +179,7 @@ namespace NonLinearSolvers.myPrimitives
             results.AddRange(Xk);
             // Any flag value other than "0" appends the count. Solution and count are packed as a
             // 2x1 matrix: the count first becomes a 1x1 matrix, then mat(X, count, 2, 1).
-            if (((object)showIterations[0]).ToString() != "0")
+            if (showIterations[0].ToString() != "0")
             {
                 results.AddRange(Converter.ToTerms(Convert.ToString(k)));
                 results.AddRange(one);

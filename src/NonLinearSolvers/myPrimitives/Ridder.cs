@@ -394,7 +394,7 @@ namespace NonLinearSolvers.myPrimitives
 
                 // The same 2x1 packing as NewtonRaphson. In a system, each element of the outer
                 // column then holds its own solution-and-count pair.
-                if (((object)showIterations[0]).ToString() != "0")
+                if (showIterations[0].ToString() != "0")
                 {
                     results.AddRange(Converter.ToTerms(Convert.ToString(k)));     // number of iterations
                     results.AddRange(one);
