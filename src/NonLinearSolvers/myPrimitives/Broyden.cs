@@ -64,7 +64,7 @@ namespace NonLinearSolvers.myPrimitives {
         public static bool IsSupport(Term root) {
 
             // Only this function name with 4 or 5 arguments is handled here.
-            if (!(root.Text != SMathFunctionName || (root.ChildCount != 4 && root.ChildCount != 5))) return true;
+            if (root.Text == SMathFunctionName && (root.ChildCount == 4 || root.ChildCount == 5)) return true;
             else return false;
 
         }

@@ -64,7 +64,7 @@ namespace NonLinearSolvers.myPrimitives
         {
             // Accepts only the 4- and 5-argument forms declared by GetTermInfos and
             // GetTermInfos_2.
-            if (root.Text == SMathFunctionName && (root.ChildCount == 4 || (root.ChildCount == 5)))
+            if (root.Text == SMathFunctionName && (root.ChildCount == 4 || root.ChildCount == 5))
                 return true;
             return false;
         }
@@ -98,12 +98,12 @@ namespace NonLinearSolvers.myPrimitives
             // to a plain value, and a quote in the limit marks a non-numeric result.
             string sEps = Converter.ToString(epsilon);
             string sIt = Converter.ToString(maxIterations);
-            if (0 <= sEps.LastIndexOf('(') || sIt.LastIndexOf('\'') > -1 || sIt.LastIndexOf('(') > -1)
+            if (sEps.LastIndexOf('(') > -1 || sIt.LastIndexOf('\'') > -1 || sIt.LastIndexOf('(') > -1)
             {
                 throw new EvaluationException(Errors.ParameterIsNotValid);
             }
             // A negative limit is rejected; a limit of 0 only tests the starting value.
-            if (0 > Convert.ToInt32(sIt))
+            if (Convert.ToInt32(sIt) < 0)
             {
                 throw new EvaluationException(Errors.InvalidArgument);
             }

@@ -65,7 +65,7 @@ namespace NonLinearSolvers.myPrimitives
         {
             // Accepts only the 5- and 6-argument forms declared by GetTermInfos and
             // GetTermInfos_2.
-            if (root.Text == SMathFunctionName && (root.ChildCount == 5 || (root.ChildCount == 6)))
+            if (root.Text == SMathFunctionName && (root.ChildCount == 5 || root.ChildCount == 6))
                 return true;
             return false;
         }
