@@ -54,17 +54,13 @@ namespace nonLinearSolvers.myFunctions
 
         public static bool LowLevelEvalutation(Term root, Term[][] args, ref SMath.Math.Store context, ref Term[] result)
         {
-            List<Term> R = new List<Term>();
-
             // The first two arguments are evaluated in the current context before they go into the
             // postfix expression.
             Term[] P1 = SMath.Math.Decision.Preprocessing(args[0], ref context);
             Term[] P0 = SMath.Math.Decision.Preprocessing(args[1], ref context);
             
             // add result            
-            R.AddRange(LdB(P1,P0,context));
-
-            result = R.ToArray();
+            result = LdB(P1,P0,context);
                            
             return true;
         }

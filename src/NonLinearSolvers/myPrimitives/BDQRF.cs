@@ -156,7 +156,7 @@ namespace NonLinearSolvers.myPrimitives
                 // With 3 functions that is 3 items, then 3 and 1, so mat takes 5 arguments. An
                 // item is itself a 2 x 1 matrix when iterations are shown.
                 terms.AddRange(Converter.ToTerms(Convert.ToString(numOfFunctions)));
-                terms.AddRange(Converter.ToTerms(Convert.ToString(1)));
+                terms.AddRange(Converter.ToTerms("1"));
                 terms.Add(new Term(Functions.Mat, TermType.Function, numOfFunctions + 2));
             }
                 
@@ -213,7 +213,7 @@ namespace NonLinearSolvers.myPrimitives
             Term[] fb_normp1 = null;
             Term[] fc_norm = null;
             // previous estimate
-            Term[] tolb_a = Converter.ToTerms(Convert.ToString("1*10^300"));
+            Term[] tolb_a = Converter.ToTerms("1*10^300");
             Term[] dm = null;
             Term[] quadCoeff = null;
             Term[] tbe1 = null;
@@ -508,8 +508,7 @@ namespace NonLinearSolvers.myPrimitives
                 throw new EvaluationException(Errors.ToleranceNotReached);
 
             //
-            Term[] temp1 = Decision.Preprocessing(result.ToArray(), ref store);
-            return temp1;
+            return Decision.Preprocessing(result.ToArray(), ref store);
         }
         #endregion
     }

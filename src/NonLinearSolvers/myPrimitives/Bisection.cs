@@ -123,7 +123,7 @@ namespace NonLinearSolvers.myPrimitives
                 }
                 // The roots are packed as a numOfFunctions x 1 column.
                 terms.AddRange(Converter.ToTerms(Convert.ToString(numOfFunctions)));
-                terms.AddRange(Converter.ToTerms(Convert.ToString(1)));
+                terms.AddRange(Converter.ToTerms("1"));
                 terms.Add(new Term(Functions.Mat, TermType.Function, numOfFunctions + 2));
             }
 

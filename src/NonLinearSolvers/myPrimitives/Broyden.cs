@@ -76,7 +76,6 @@ namespace NonLinearSolvers.myPrimitives {
         public static bool LowLevelEvaluation(Term root, Term[][] args, ref Store context,
             ref Term[] result)
         {
-            List<Term> myResult = new List<Term>();
             Term[] funct = Decision.Preprocessing(args[0], ref context);
             Term[] startValues = Decision.Preprocessing(args[1], ref context);
             Term[] threshold = Decision.Preprocessing(args[2], ref context);
@@ -85,9 +84,7 @@ namespace NonLinearSolvers.myPrimitives {
             if (root.ChildCount == 5) showIterations = Decision.Preprocessing(args[4], ref context);
             else showIterations = Converter.ToTerms("0");
 
-            myResult.AddRange(doBroyden(funct, startValues, threshold, maxIters, showIterations, context));
-
-            result = myResult.ToArray();
+            result = doBroyden(funct, startValues, threshold, maxIters, showIterations, context);
 
 
             return true;

@@ -53,15 +53,12 @@ namespace NonLinearSolvers.myPrimitives
         internal static bool LowLevelEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result,
             Func<Term[], Term[], Term[], Term[], Term[], Store, Term[]> solve)
         {
-            List<Term> list = new List<Term>();
-
             Term[] FnJ = Decision.Preprocessing(args[0], ref context);        // function
             Term[] condSv = Decision.Preprocessing(args[1], ref context);     // starting value
             Term[] errV = Decision.Preprocessing(args[2], ref context);       // epsilon
             Term[] numV = Decision.Preprocessing(args[3], ref context);       // max iteration number
 
-            list.AddRange(doHomotopy(FnJ, condSv, errV, numV, solve, context));
-            result = list.ToArray();
+            result = doHomotopy(FnJ, condSv, errV, numV, solve, context);
 
             return true;
         }

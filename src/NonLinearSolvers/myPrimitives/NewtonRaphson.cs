@@ -71,8 +71,6 @@ namespace NonLinearSolvers.myPrimitives
 
         public static bool LowLevelEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result)
         {
-            List<Term> list = new List<Term>();
-
             Term[] FnJ = Decision.Preprocessing(args[0], ref context);        // function
             Term[] condSv = Decision.Preprocessing(args[1], ref context);     // starting value
             Term[] errV = Decision.Preprocessing(args[2], ref context);       // epsilon
@@ -81,8 +79,7 @@ namespace NonLinearSolvers.myPrimitives
             // the iteration count.
             Term[] showV = (root.ChildCount == 5) ? Decision.Preprocessing(args[4], ref context) : Converter.ToTerms("0");  // whether to show n. of iterations
 
-            list.AddRange(doNewtonRaphson(FnJ, condSv, errV, numV, showV, context));
-            result = list.ToArray();
+            result = doNewtonRaphson(FnJ, condSv, errV, numV, showV, context);
 
             return true;
         }
@@ -116,7 +113,6 @@ namespace NonLinearSolvers.myPrimitives
             int k = 0;
 
             #region temp variables
-            Term[] zero = Converter.ToTerms("0");
             Term[] one = Converter.ToTerms("1");
             Term[] two = Converter.ToTerms("2");
             Term[] m_one = Converter.ToTerms("-1");

@@ -205,7 +205,6 @@ namespace NonLinearSolvers.myPrimitives
             derivate = Decision.Preprocessing(preCalculus.ToArray(), ref store);
 
 
-            Term[] TERM_ZERO   = Converter.ToTerms("0");
             Term[] TERM_ONE    = Converter.ToTerms("1");
             Term[] TERM_TWO    = Converter.ToTerms("2");
             Term[] varStartVal = startingValue;

@@ -223,7 +223,6 @@ namespace NonLinearSolvers.myPrimitives
 
             int counter = 0;
 
-            Term[] TERM_ZERO = Converter.ToTerms("0");
             Term[] TERM_ONE  = Converter.ToTerms("1");
             Term[] TERM_TWO  = Converter.ToTerms("2");
             // x+ holds the older point and x__ the newer one; the update at the end of the loop
