@@ -38,7 +38,7 @@ namespace nonLinearSolvers
             if (Bisections.IsSupport(root))
             {
 
-                return Bisections.LowLevelEvalutation(root, args, ref context, ref result);
+                return Bisections.LowLevelEvaluation(root, args, ref context, ref result);
             }
 
             // Returning false leaves the term for the host or other plugins to evaluate.

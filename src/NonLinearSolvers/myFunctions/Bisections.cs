@@ -52,7 +52,7 @@ namespace nonLinearSolvers.myFunctions
                 return false;
         }
 
-        public static bool LowLevelEvalutation(Term root, Term[][] args, ref SMath.Math.Store context, ref Term[] result)
+        public static bool LowLevelEvaluation(Term root, Term[][] args, ref SMath.Math.Store context, ref Term[] result)
         {
             // The first two arguments are evaluated in the current context before they go into the
             // postfix expression.
