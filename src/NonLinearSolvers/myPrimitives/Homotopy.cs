@@ -53,12 +53,12 @@ namespace NonLinearSolvers.myPrimitives
         internal static bool LowLevelEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result,
             Func<Term[], Term[], Term[], Term[], Term[], Store, Term[]> solve)
         {
-            Term[] FnJ = Decision.Preprocessing(args[0], ref context);        // function
-            Term[] condSv = Decision.Preprocessing(args[1], ref context);     // starting value
-            Term[] errV = Decision.Preprocessing(args[2], ref context);       // epsilon
-            Term[] numV = Decision.Preprocessing(args[3], ref context);       // max iteration number
+            Term[] functions = Decision.Preprocessing(args[0], ref context);
+            Term[] startingValues = Decision.Preprocessing(args[1], ref context);
+            Term[] epsilon = Decision.Preprocessing(args[2], ref context);
+            Term[] maxIterations = Decision.Preprocessing(args[3], ref context);
 
-            result = doHomotopy(FnJ, condSv, errV, numV, solve, context);
+            result = doHomotopy(functions, startingValues, epsilon, maxIterations, solve, context);
 
             return true;
         }

@@ -71,15 +71,15 @@ namespace NonLinearSolvers.myPrimitives
 
         public static bool LowLevelEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result)
         {
-            Term[] FnJ = Decision.Preprocessing(args[0], ref context);        // function
-            Term[] condSv = Decision.Preprocessing(args[1], ref context);     // starting value
-            Term[] errV = Decision.Preprocessing(args[2], ref context);       // epsilon
-            Term[] numV = Decision.Preprocessing(args[3], ref context);       // max iteration number
+            Term[] functions = Decision.Preprocessing(args[0], ref context);
+            Term[] startingValues = Decision.Preprocessing(args[1], ref context);
+            Term[] epsilon = Decision.Preprocessing(args[2], ref context);
+            Term[] maxIterations = Decision.Preprocessing(args[3], ref context);
             // A missing fifth argument is treated as 0, so the plain solution is returned without
             // the iteration count.
-            Term[] showV = (root.ChildCount == 5) ? Decision.Preprocessing(args[4], ref context) : Converter.ToTerms("0");  // whether to show n. of iterations
+            Term[] showIterations = (root.ChildCount == 5) ? Decision.Preprocessing(args[4], ref context) : Converter.ToTerms("0");
 
-            result = doNewtonRaphson(FnJ, condSv, errV, numV, showV, context);
+            result = doNewtonRaphson(functions, startingValues, epsilon, maxIterations, showIterations, context);
 
             return true;
         }
