@@ -216,7 +216,7 @@ namespace NonLinearSolvers.myPrimitives
             Term[] tolb_a = Converter.ToTerms("1*10^300");
             Term[] dm = null;
             Term[] quadCoeff = null;
-            Term[] tbe1 = null;
+            Term[] linearCoeff = null;
             Term[] _epsilon = null;
             Term[] _epsilon2 = null;
             /////////////////////////////////////
@@ -367,14 +367,14 @@ namespace NonLinearSolvers.myPrimitives
                 localTerms.AddRange(dm);
                 localTerms.Add(new Term("*", TermType.Operator, 2));
                 localTerms.Add(new Term("/", TermType.Operator, 2));
-                tbe1 = Decision.Preprocessing(localTerms.ToArray(), ref store);
-                // new estimate: c - 2*fc / (b1*(1 + sqrt(1 - 4*a2*fc / b1^2)))
+                linearCoeff = Decision.Preprocessing(localTerms.ToArray(), ref store);
+                // new estimate: c - 2*fc / (linearCoeff*(1 + sqrt(1 - 4*quadCoeff*fc / linearCoeff^2)))
                 localTerms.Clear();
                 localTerms.AddRange(c_norm);
                 localTerms.AddRange(twoC);
                 localTerms.AddRange(fc_norm);
                 localTerms.Add(new Term("*",TermType.Operator,2));
-                localTerms.AddRange(tbe1);
+                localTerms.AddRange(linearCoeff);
                 localTerms.AddRange(oneC);
                 localTerms.AddRange(oneC);
                 localTerms.AddRange(fourC);
@@ -382,7 +382,7 @@ namespace NonLinearSolvers.myPrimitives
                 localTerms.AddRange(fc_norm);
                 localTerms.Add(new Term("*",TermType.Operator,2));
                 localTerms.Add(new Term("*",TermType.Operator,2));
-                localTerms.AddRange(tbe1);
+                localTerms.AddRange(linearCoeff);
                 localTerms.AddRange(twoC);
                 localTerms.Add(new Term("^",TermType.Operator,2));
                 localTerms.Add(new Term("/",TermType.Operator,2));

@@ -127,12 +127,12 @@ namespace NonLinearSolvers.myPrimitives {
             X0.AddRange(SharedFunctions.getUoM(epsilon, store));
             X0.Add(new Term("/",TermType.Operator,2));
             Term[] matrizA = Decision.Preprocessing(X0.ToArray(),ref store);
-        //creating vector O
-            Term[] vettoreZERO = Converter.ToTerms("0");
-        //creating vector I
-            Term[] vettoreONE = Converter.ToTerms("1");
-        //creating vector p
-            Term[] vettorep = Converter.ToTerms("2");
+        //creating constant 0
+            Term[] zero = Converter.ToTerms("0");
+        //creating constant 1
+            Term[] one = Converter.ToTerms("1");
+        //creating constant 2
+            Term[] two = Converter.ToTerms("2");
         //substituting inital points in functions vector
             Term[] X1 = startingValues;
             Term[] A0 = matrizA;
@@ -219,9 +219,9 @@ namespace NonLinearSolvers.myPrimitives {
                 X0.AddRange(y1);
                 X0.Add(new Term("*", TermType.Operator, 2));
                 X0.Add(new Term(Functions.Stack, TermType.Function, 1));
-                X0.AddRange(vettoreONE);
+                X0.AddRange(one);
                 X0.Add(new Term(Functions.El, TermType.Function, 2));
-                X0.AddRange(vettoreZERO);
+                X0.AddRange(zero);
                 X0.Add(new Term("≡", TermType.Operator, 2));
                 X0.Add(new Term(Functions.Eval, TermType.Function, 1));
                 int lim2 = Convert.ToInt32(Decision.Preprocessing(X0.ToArray(), ref store)[0].ToString());
@@ -243,14 +243,14 @@ namespace NonLinearSolvers.myPrimitives {
                 X0.AddRange(y1);
                 X0.Add(new Term("*", TermType.Operator, 2));
                 X0.Add(new Term(Functions.Stack, TermType.Function, 1));
-                X0.AddRange(vettoreONE);
+                X0.AddRange(one);
                 X0.Add(new Term(Functions.El, TermType.Function, 2));
                 if (lim2 == 1)
                 {
                   // Adds ε² to a zero denominator so the update divides by a small value instead
                   // of zero. For example, with ε = 0.001 the denominator becomes 1e-6.
                   X0.AddRange(epsilon);
-                  X0.AddRange(vettorep);
+                  X0.AddRange(two);
                   X0.Add(new Term("^", TermType.Operator, 2));
                   X0.Add(new Term("+", TermType.Operator, 2));
                 }
@@ -363,9 +363,9 @@ namespace NonLinearSolvers.myPrimitives {
                       X0.AddRange(y1);
                       X0.Add(new Term("*", TermType.Operator, 2));
                       X0.Add(new Term(Functions.Stack, TermType.Function, 1));
-                      X0.AddRange(vettoreONE);
+                      X0.AddRange(one);
                       X0.Add(new Term(Functions.El, TermType.Function, 2));
-                      X0.AddRange(vettoreZERO);
+                      X0.AddRange(zero);
                       X0.Add(new Term("≡", TermType.Operator, 2));
                       X0.Add(new Term(Functions.Eval, TermType.Function, 1));
                       int l2 = Convert.ToInt32(Decision.Preprocessing(X0.ToArray(), ref store)[0].ToString());
@@ -389,12 +389,12 @@ namespace NonLinearSolvers.myPrimitives {
                       X0.AddRange(y1);
                       X0.Add(new Term("*", TermType.Operator, 2));
                       X0.Add(new Term(Functions.Stack, TermType.Function, 1));
-                      X0.AddRange(vettoreONE);
+                      X0.AddRange(one);
                       X0.Add(new Term(Functions.El, TermType.Function, 2));
                       if (l2 == 1)
                       {
                         X0.AddRange(epsilon);
-                        X0.AddRange(vettorep);
+                        X0.AddRange(two);
                         X0.Add(new Term("^", TermType.Operator, 2));
                         X0.Add(new Term("+", TermType.Operator, 2));
                       }
@@ -436,11 +436,11 @@ namespace NonLinearSolvers.myPrimitives {
                 // iteration count.
                 if (showIterations[0].ToString() != "0"){
                 result.AddRange(Converter.ToTerms(Convert.ToString(numOfIterations)));
-                result.AddRange(vettoreONE);
-                result.AddRange(vettoreONE);
+                result.AddRange(one);
+                result.AddRange(one);
                 result.Add(new Term(Functions.Mat,TermType.Function,3));
-                result.AddRange(vettorep);
-                result.AddRange(vettoreONE);
+                result.AddRange(two);
+                result.AddRange(one);
                 result.Add(new Term(Functions.Mat,TermType.Function,4));
               }
             }
