@@ -10,7 +10,7 @@ using Xunit;
 namespace NonLinearSolvers.Tests
 {
     /// <summary>
-    /// Each job through the worksheet example, as the host hands terms to the plug-in.
+    /// Each function through the worksheet example, as the host hands terms to the plug-in.
     /// </summary>
     public class WorksheetTests
     {
