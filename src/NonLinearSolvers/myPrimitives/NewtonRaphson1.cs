@@ -124,7 +124,7 @@ namespace NonLinearSolvers.myPrimitives
                     // one starting value for multiple functions
                     for (iFun = 0; iFun < numberOfFunctions; iFun++)
                     {
-                        Term[] fun_i = Converter.ToTerms((mult_function[iFun]).ToString());
+                        Term[] fun_i = Converter.ToTerms(mult_function[iFun].ToString());
                         tmpResult.AddRange(doNewtonRaphson(fun_i, starting_value, epsilon, maxIterations, showIterations, context));
                     }
                 }
@@ -135,9 +135,9 @@ namespace NonLinearSolvers.myPrimitives
                         throw new EvaluationException(Errors.ArgIsNotValid);
                     for (iFun = 0; iFun < numberOfFunctions; iFun++)
                     {
-                        Term[] fun_i = Converter.ToTerms((mult_function[iFun]).ToString());
+                        Term[] fun_i = Converter.ToTerms(mult_function[iFun].ToString());
                         // The i-th starting value is paired with the i-th function.
-                        Term[] startVal_i = Converter.ToTerms((mult_starting_value[iFun]).ToString());
+                        Term[] startVal_i = Converter.ToTerms(mult_starting_value[iFun].ToString());
                         tmpResult.AddRange(doNewtonRaphson(fun_i, startVal_i, epsilon, maxIterations, showIterations, context));
                     }
                 }

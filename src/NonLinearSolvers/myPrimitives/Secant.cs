@@ -148,7 +148,7 @@ namespace NonLinearSolvers.myPrimitives
                 {
                     for (int iFun = 0; iFun < numberOfFunctions; iFun++)
                     {
-                        Term[] fun_i = Converter.ToTerms((mult_function[iFun]).ToString());
+                        Term[] fun_i = Converter.ToTerms(mult_function[iFun].ToString());
                         tmpResult.AddRange(doSecant(fun_i, starting_value_0, starting_value_1, 
                             epsilon, maxIterations, showIterations, context));
                     }
@@ -161,9 +161,9 @@ namespace NonLinearSolvers.myPrimitives
                         throw new EvaluationException(Errors.ArgIsNotValid);
                     for (int iFun = 0; iFun < numberOfFunctions; iFun++)
                     {
-                        Term[] fun_i = Converter.ToTerms((mult_function[iFun]).ToString());
-                        Term[] startVal0_i = Converter.ToTerms((mult_starting_value_0[iFun]).ToString());
-                        Term[] startVal1_i = Converter.ToTerms((mult_starting_value_1[iFun]).ToString());
+                        Term[] fun_i = Converter.ToTerms(mult_function[iFun].ToString());
+                        Term[] startVal0_i = Converter.ToTerms(mult_starting_value_0[iFun].ToString());
+                        Term[] startVal1_i = Converter.ToTerms(mult_starting_value_1[iFun].ToString());
                         tmpResult.AddRange(doSecant(fun_i, startVal0_i, startVal1_i,
                             epsilon, maxIterations, showIterations, context));
                     }
